@@ -119,6 +119,7 @@ namespace RenraNiaTools
                     else
                         if (cmdd.IndexOf("yh_ZC") == 0)
                         {
+                            SetView(cmdd);
                         }
                         else
                         {
