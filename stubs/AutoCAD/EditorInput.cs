@@ -1,7 +1,7 @@
 // Stand-in for AutoCAD's API (Autodesk.AutoCAD.EditorInput): the command line on the console, only what the
 // plug-in calls.
 using System;
-using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -68,7 +68,7 @@ namespace Autodesk.AutoCAD.EditorInput
         // The entities of model space; an error when there are none.
         public PromptSelectionResult SelectAll()
         {
-            ObjectId[] ids = new List<ObjectId>(document.Database.ModelSpace).ToArray();
+            ObjectId[] ids = document.Database.ModelSpace.ToArray();
             return new PromptSelectionResult(ids.Length > 0 ? PromptStatus.OK : PromptStatus.Error, new SelectionSet(ids));
         }
 

@@ -84,8 +84,8 @@ namespace AutoCAD
         // Colour numbers 1 to 7; any other is no colour of its own.
         static Color Aci(string value)
         {
-            int n = value == null ? 0 : int.Parse(value);
-            return new Color { ColorValue = n >= 1 && n <= 7 ? System.Drawing.Color.FromArgb(AciColors[n - 1]) : System.Drawing.Color.Empty };
+            double n = Number(value);
+            return new Color { ColorValue = n >= 1 && n <= 7 ? System.Drawing.Color.FromArgb(AciColors[(int)n - 1]) : System.Drawing.Color.Empty };
         }
 
         // Reads the LAYER entries of TABLES, and LWPOLYLINE, POLYLINE with its VERTEX entries up to SEQEND and XLINE
@@ -104,6 +104,7 @@ namespace AutoCAD
                     string type = entry[0].Value;
                     Func<int, string> get = c => entry.Find(p => p.Key == c).Value;
                     Entity e = null;
+                    bool closed = Number(get(70)) % 2 == 1;
                     if (type == "SECTION") section = get(2);
                     else if (section == "TABLES" && type == "LAYER") db.Layer(get(2)).Color = Aci(get(62));
                     else if (section != "ENTITIES") { }
@@ -117,9 +118,9 @@ namespace AutoCAD
                             if (p.Key == 20) pl.AddVertexAt(pl.NumberOfVertices, new Point2d(x, Number(p.Value)), 0, 0, 0);
                         }
                         e = pl;
-                        pl.Closed = (Number(get(70)) % 2) == 1;
+                        pl.Closed = closed;
                     }
-                    else if (type == "POLYLINE") e = polyline = new Polyline2d { Closed = (Number(get(70)) % 2) == 1 };
+                    else if (type == "POLYLINE") e = polyline = new Polyline2d { Closed = closed };
                     else if (type == "VERTEX" && polyline != null)
                         polyline.AppendVertex(new Vertex2d(new Point3d(Number(get(10)), Number(get(20)), Number(get(30) ?? "0")), Number(get(42) ?? "0")));
                     else if (type == "SEQEND") polyline = null;
