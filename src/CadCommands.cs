@@ -49,6 +49,7 @@ namespace RenraNiaTools
             CoordConvert.GSCoordConvertionClass_2000 cc = new CoordConvert.GSCoordConvertionClass_2000();
             cc.L0 = 111;
             string stest = "";
+            Document acDoc = Application.DocumentManager.MdiActiveDocument;
             Editor aced = acDoc.Editor;
             Database db = HostApplicationServices.WorkingDatabase;
             using (acDoc.LockDocument())
@@ -63,7 +64,7 @@ namespace RenraNiaTools
                         List<ObjectId> ids = new List<ObjectId>();
                         foreach (ObjectId id in psr.Value.GetObjectIds())
                         {
-                            Entity enttmp = ts.GetObject(id, OpenMode.ForWrite) as Entity;
+                            Entity enttmp = ts.GetObject(id, OpenMode.ForRead) as Entity;
                             string ename = enttmp.GetType().ToString();
                             if (ename.Equals("Autodesk.AutoCAD.DatabaseServices.Xline"))
                             {
@@ -84,9 +85,13 @@ namespace RenraNiaTools
 
 
                 }
-                StreamWriter sw = new StreamWriter("d:/1.txt");
-                sw.Write(stest);
-                sw.Close();
+                try
+                {
+                    StreamWriter sw = new StreamWriter("d:/1.txt");
+                    sw.Write(stest);
+                    sw.Close();
+                }
+                catch { }
 
 
 
@@ -100,8 +105,12 @@ namespace RenraNiaTools
 
             IPEndPoint ipe = new IPEndPoint(ip, hostPort);
             Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            s.Bind(ipe);
-            s.Listen(0);
+            try
+            {
+                s.Bind(ipe);
+                s.Listen(0);
+            }
+            catch { s.Close(); return; }
             while (true)
             {
                 try
@@ -112,22 +121,25 @@ namespace RenraNiaTools
                     int len = c.Receive(clientdata);
                     c.Close();
                     string cmdd = System.Text.Encoding.UTF8.GetString(clientdata, 0, len);
-                    if (cmdd.IndexOf("yh_pline") == 0)
+                    scH.Send(delegate
                     {
-                        addPline(cmdd);
-                    }
-                    else
-                        if (cmdd.IndexOf("yh_ZC") == 0)
+                        if (cmdd.IndexOf("yh_pline") == 0)
                         {
-                            SetView(cmdd);
+                            addPline(cmdd);
                         }
                         else
-                        {
-                            using (acDoc.LockDocument())
+                            if (cmdd.IndexOf("yh_ZC") == 0)
                             {
-                                acDoc.SendStringToExecute(cmdd, false, false, false);
+                                SetView(cmdd);
                             }
-                        }
+                            else
+                            {
+                                using (acDoc.LockDocument())
+                                {
+                                    acDoc.SendStringToExecute(cmdd, false, false, false);
+                                }
+                            }
+                    }, null);
                    
 
                 }
@@ -204,6 +216,7 @@ namespace RenraNiaTools
             int idx = 0;
             int ply = 0;
             string stest = "";
+            Document acDoc = Application.DocumentManager.MdiActiveDocument;
             Editor aced = acDoc.Editor;
             Database db = HostApplicationServices.WorkingDatabase;
             using (acDoc.LockDocument())
@@ -218,7 +231,7 @@ namespace RenraNiaTools
 
                         foreach (ObjectId id in psr.Value.GetObjectIds())
                         {
-                            Entity enttmp = ts.GetObject(id, OpenMode.ForWrite) as Entity;
+                            Entity enttmp = ts.GetObject(id, OpenMode.ForRead) as Entity;
                             string ename = enttmp.GetType().ToString();
                             if (ename.Equals("Autodesk.AutoCAD.DatabaseServices.Polyline"))
                             {
@@ -256,7 +269,7 @@ namespace RenraNiaTools
                 StreamWriter sw = new StreamWriter(fs);
                 sw.Write(stest);
                 sw.Close();
-                acEd.WriteMessage("数据导出成功！");
+                aced.WriteMessage("数据导出成功！");
             }
         }
 
@@ -265,6 +278,8 @@ namespace RenraNiaTools
         {
             try
             {
+                Document acDoc = Application.DocumentManager.MdiActiveDocument;
+                Editor acEd = acDoc.Editor;
                 decimal l0 = Convert.ToDecimal(acDoc.Editor.GetString("").StringResult);
                 acEd.WriteMessage("");
                decimal z = Convert.ToDecimal(acDoc.Editor.GetString("输入放置平面高度").StringResult);
@@ -292,7 +307,7 @@ namespace RenraNiaTools
                                 {
 
                                     Entity enttmp =
-                                        ts.GetObject(id, OpenMode.ForWrite) as Entity;
+                                        ts.GetObject(id, OpenMode.ForRead) as Entity;
                                     string ename = enttmp.GetType().ToString();
                                     if (ename.Equals("Autodesk.AutoCAD.DatabaseServices.Polyline"))
                                     {
@@ -336,7 +351,7 @@ namespace RenraNiaTools
                                         List<double> bulgs = new List<double>();
                                         foreach (ObjectId id1 in _lwp)
                                         {
-                                            Vertex2d v = (Vertex2d)ts.GetObject(id1, OpenMode.ForWrite);
+                                            Vertex2d v = (Vertex2d)ts.GetObject(id1, OpenMode.ForRead);
                                             bulgs.Add(v.Bulge);
                                             pcol.Add(_lwp.VertexPosition(v));
                                         }
@@ -402,10 +417,12 @@ namespace RenraNiaTools
                 string host = "127.0.0.1";
                 IPAddress ip = IPAddress.Parse(host);
                 IPEndPoint ipe = new IPEndPoint(ip, hostPort);
-                Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                s.Connect(ipe);
-                s.Send(System.Text.Encoding.UTF8.GetBytes(cmd));
-                s.Close();
+                using (Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                {
+                    s.Connect(ipe);
+                    s.Send(System.Text.Encoding.UTF8.GetBytes(cmd));
+                    s.Close();
+                }
             }
             catch { }
 
@@ -421,15 +438,21 @@ namespace RenraNiaTools
 
             IPEndPoint ipe = new IPEndPoint(ip, hostPort);
             Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            s.Bind(ipe);
-            s.Listen(0);
+            try
+            {
+                s.Bind(ipe);
+                s.Listen(0);
+            }
+            catch { s.Close(); return; }
             while(true)
             {
                 try
                 {
-                    Socket c = s.Accept();
-                    c.Send(System.Text.Encoding.UTF8.GetBytes(es));
-                    c.Close();
+                    using (Socket c = s.Accept())
+                    {
+                        c.Send(System.Text.Encoding.UTF8.GetBytes(es));
+                        c.Close();
+                    }
                 }
                 catch { }
             }

@@ -23,8 +23,23 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public Database Database { get; }
         public Editor Editor { get; }
 
-        // The command-line input: one queue of entries, which GetString takes and the host runs.
-        public BlockingCollection<string> Input { get; } = new BlockingCollection<string>();
+        // The command-line input: one queue of entries, which GetString takes and the host runs, and of the work that other
+        // threads post to the command line's thread (AutoCAD's UI thread).
+        public BlockingCollection<object> Input { get; } = new BlockingCollection<object>();
+
+        // Takes the next entry, first running the work posted before it; false once the input has ended.
+        public bool TakeEntry(out string entry)
+        {
+            object next;
+            while (Input.TryTake(out next, Timeout.Infinite))
+            {
+                entry = next as string;
+                if (entry != null) return true;
+                ((Action)next)();
+            }
+            entry = null;
+            return false;
+        }
 
         // Holds the document's lock until disposed.
         public DocumentLock LockDocument()
@@ -37,6 +52,27 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand)
         {
             foreach (string entry in command.Split(new[] { ' ', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)) Input.Add(entry);
+        }
+    }
+
+    // The command line's thread as a SynchronizationContext: posted work joins the input, and Send waits for it to run
+    // there and throws what it threw.
+    public class DocumentSynchronizationContext : SynchronizationContext
+    {
+        readonly Document document;
+        public DocumentSynchronizationContext(Document document) { this.document = document; }
+
+        public override void Post(SendOrPostCallback d, object state) { document.Input.Add(new Action(() => d(state))); }
+
+        public override void Send(SendOrPostCallback d, object state)
+        {
+            Exception error = null;
+            using (ManualResetEventSlim done = new ManualResetEventSlim())
+            {
+                Post(s => { try { d(s); } catch (Exception e) { error = e; } done.Set(); }, state);
+                done.Wait();
+            }
+            if (error != null) throw error;
         }
     }
 

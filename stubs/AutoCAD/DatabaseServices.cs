@@ -62,7 +62,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class Transaction : IDisposable
     {
-        public DBObject GetObject(ObjectId id, OpenMode mode) { return id.Object; }
+        // An entity on a locked layer can't be opened for write.
+        public DBObject GetObject(ObjectId id, OpenMode mode)
+        {
+            Entity entity = id.Object as Entity;
+            if (mode == OpenMode.ForWrite && entity != null && !entity.LayerId.IsNull && ((LayerTableRecord)entity.LayerId.Object).IsLocked)
+                throw new InvalidOperationException("The entity is on a locked layer.");
+            return id.Object;
+        }
         public void AddNewlyCreatedDBObject(DBObject obj, bool add) { }
         public void Commit() { }
         public void Dispose() { }
@@ -97,6 +104,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class LayerTableRecord : DBObject
     {
         public Color Color { get; set; } = new Color();
+        public bool IsLocked { get; set; }
     }
 
     public abstract class Entity : DBObject
@@ -130,7 +138,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         readonly List<Vertex2d> vertices = new List<Vertex2d>();
         public bool Closed { get; set; }
-        public void AppendVertex(Vertex2d vertex) { vertices.Add(vertex); }
+        public void AppendVertex(Vertex2d vertex) { vertex.LayerId = LayerId; vertices.Add(vertex); } // on the polyline's layer
         public Point3d VertexPosition(Vertex2d vertex) { return vertex.Position; }
         public IEnumerator GetEnumerator() { return vertices.ConvertAll(v => v.ObjectId).GetEnumerator(); }
     }

@@ -2,7 +2,6 @@
 // plug-in calls.
 using System;
 using System.Linq;
-using System.Threading;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -61,7 +60,7 @@ namespace Autodesk.AutoCAD.EditorInput
         {
             Console.WriteLine(prompt);
             string entry;
-            if (document.Input.TryTake(out entry, Timeout.Infinite)) return new PromptResult(PromptStatus.OK, entry);
+            if (document.TakeEntry(out entry)) return new PromptResult(PromptStatus.OK, entry);
             return new PromptResult(PromptStatus.Cancel, "");
         }
 

@@ -23,6 +23,7 @@ namespace AutoCAD
             Document doc = new Document(db);
             Application.DocumentManager.MdiActiveDocument = doc;
             HostApplicationServices.WorkingDatabase = db;
+            SynchronizationContext.SetSynchronizationContext(new DocumentSynchronizationContext(doc));
 
             Dictionary<string, Action> commands = new Dictionary<string, Action>(StringComparer.OrdinalIgnoreCase);
             foreach (Type type in Assembly.LoadFrom(Path.GetFullPath(args[0])).GetTypes())
@@ -45,7 +46,8 @@ namespace AutoCAD
             });
             reader.IsBackground = true;
             reader.Start();
-            foreach (string entry in doc.Input.GetConsumingEnumerable())
+            string entry;
+            while (doc.TakeEntry(out entry))
             {
                 Action command;
                 double[] xyz = Array.ConvertAll(entry.Split(','), Number);
@@ -88,8 +90,8 @@ namespace AutoCAD
             return new Color { ColorValue = n >= 1 && n <= 7 ? System.Drawing.Color.FromArgb(AciColors[(int)n - 1]) : System.Drawing.Color.Empty };
         }
 
-        // Reads the LAYER entries of TABLES, and LWPOLYLINE, POLYLINE with its VERTEX entries up to SEQEND and XLINE
-        // of ENTITIES; skips the rest.
+        // Reads the LAYER entries of TABLES (colour and lock), and LWPOLYLINE, POLYLINE with its VERTEX entries up to
+        // SEQEND and XLINE of ENTITIES; skips the rest.
         static void ReadDxf(string path, Database db)
         {
             string[] lines = File.ReadAllLines(path);
@@ -106,7 +108,12 @@ namespace AutoCAD
                     Entity e = null;
                     bool closed = Number(get(70)) % 2 == 1;
                     if (type == "SECTION") section = get(2);
-                    else if (section == "TABLES" && type == "LAYER") db.Layer(get(2)).Color = Aci(get(62));
+                    else if (section == "TABLES" && type == "LAYER")
+                    {
+                        LayerTableRecord layer = db.Layer(get(2));
+                        layer.Color = Aci(get(62));
+                        layer.IsLocked = Number(get(70)) % 8 >= 4;
+                    }
                     else if (section != "ENTITIES") { }
                     else if (type == "LWPOLYLINE")
                     {

@@ -27,7 +27,11 @@ namespace RenraNiaTools.Tests
         {
             Application.DocumentManager.MdiActiveDocument = Doc;
             HostApplicationServices.WorkingDatabase = Doc.Database;
+            // As in the host, yh runs on the command line's thread; the tests run the work posted there with Pump.
+            SynchronizationContext test = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new DocumentSynchronizationContext(Doc));
             Cad.HelloWorld();
+            SynchronizationContext.SetSynchronizationContext(test);
         }
     }
 
@@ -47,6 +51,7 @@ namespace RenraNiaTools.Tests
         {
             LayerTableRecord green = doc.Database.Layer("green");
             green.Color = new Color { ColorValue = System.Drawing.Color.FromArgb(0, 255, 0) };
+            green.IsLocked = true;
             Polyline closed = Pline(true, 500000, 3000000, 620000, 3380000);
             closed.LayerId = green.ObjectId;
             Polyline2d own = new Polyline2d { LayerId = green.ObjectId, Color = new Color { ColorValue = System.Drawing.Color.FromArgb(255, 0, 0) } };
@@ -56,7 +61,7 @@ namespace RenraNiaTools.Tests
             listener.Start();
             doc.SendStringToExecute("111 10", false, false, false);
 
-            cad.getPL();
+            new CadCommands().getPL(); // before any yh
 
             string[] lines = File.ReadAllLines("1.txt");
             Assert.Equal(4, lines.Length);
@@ -84,9 +89,11 @@ namespace RenraNiaTools.Tests
         [Fact]
         public void GetPLWritesTheVerticesOfEveryPolyline()
         {
-            Drawing(Pline(true, 380000, 4000000, 500000, 3000000), new Xline());
+            Polyline locked = Pline(true, 380000, 4000000, 500000, 3000000);
+            locked.LayerId = LockedLayer();
+            Drawing(locked, new Xline());
 
-            cad.getPL("pl.txt", 117);
+            new CadCommands().getPL("pl.txt", 117);
 
             string[] lines = File.ReadAllLines("pl.txt");
             Assert.Equal(3, lines.Length);
@@ -98,10 +105,12 @@ namespace RenraNiaTools.Tests
         [Fact]
         public void DxlErasesTheXlinesAndLeavesTheRest()
         {
-            Directory.CreateDirectory("d:");
-            Drawing(new Xline(), Pline(false, 0, 0, 1, 1), new Xline());
+            if (Directory.Exists("d:")) Directory.Delete("d:", true); // d:/1.txt can't be written
+            Polyline locked = Pline(false, 0, 0, 1, 1);
+            locked.LayerId = LockedLayer();
+            Drawing(new Xline(), locked, new Xline());
 
-            cad.DelXLine();
+            new CadCommands().DelXLine(); // before any yh
 
             Assert.Equal(new[] { typeof(Polyline) }, ModelSpace().Select(e => e.GetType()));
         }
@@ -112,24 +121,36 @@ namespace RenraNiaTools.Tests
             Drawing();
 
             Send("yh_pline 1,2 3,4 5,6");
-            Until(() => ModelSpace().Count == 1);
-            Polyline pl = (Polyline)ModelSpace()[0];
+            Pump();
+            Polyline pl = (Polyline)Assert.Single(ModelSpace());
             Assert.Equal("(1,2,0) (3,4,0) (5,6,0)", string.Join(" ", Enumerable.Range(0, 3).Select(i => pl.GetPoint3dAt(i))));
 
             Send("yh_ZC,10,20,300");
-            Until(() => doc.Editor.GetCurrentView().Height == 300);
+            Pump();
             Assert.Equal(new[] { 10.0, 20.0 }, new[] { doc.Editor.GetCurrentView().CenterPoint.X, doc.Editor.GetCurrentView().CenterPoint.Y });
 
             doc.Editor.MoveCursor(new Point3d(7, 8, 0));
             using (TcpClient client = Connect(16000))
                 Assert.Equal("(7,8,0),300", new StreamReader(client.GetStream()).ReadToEnd());
 
+            new CadCommands().HelloWorld(); // a second document's yh finds the ports taken, and the host goes on
             Send("dxl 1,1");
-            string entry;
-            Assert.True(doc.Input.TryTake(out entry, 5000));
-            Assert.Equal("dxl", entry);
-            Assert.True(doc.Input.TryTake(out entry, 5000));
-            Assert.Equal("1,1", entry);
+            Pump();
+            Assert.Equal(new object[] { "dxl", "1,1" }, doc.Input.ToArray());
+        }
+
+        // Runs here, as on the command line's thread, the work that a message to 16006 posts there.
+        void Pump()
+        {
+            Until(() => doc.Input.Count == 1);
+            ((Action)doc.Input.Take())();
+        }
+
+        ObjectId LockedLayer()
+        {
+            LayerTableRecord layer = doc.Database.Layer("locked");
+            layer.IsLocked = true;
+            return layer.ObjectId;
         }
 
         static Polyline Pline(bool closed, params double[] xy)
@@ -143,7 +164,7 @@ namespace RenraNiaTools.Tests
         // Model space holds just these entities, and the command line is empty.
         void Drawing(params Entity[] entities)
         {
-            string entry;
+            object entry;
             while (doc.Input.TryTake(out entry)) { }
             using (Transaction ts = doc.Database.TransactionManager.StartTransaction())
             {
