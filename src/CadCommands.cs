@@ -46,8 +46,6 @@ namespace RenraNiaTools
         public void DelXLine()
         {
 
-            CoordConvert.GSCoordConvertionClass_2000 cc = new CoordConvert.GSCoordConvertionClass_2000();
-            cc.L0 = 111;
             string stest = "";
             Document acDoc = Application.DocumentManager.MdiActiveDocument;
             Editor aced = acDoc.Editor;
@@ -149,14 +147,11 @@ namespace RenraNiaTools
         void SetView(string str)
         {
             string[] s = str.Split(',');
-            Document acDoc = this.acDoc;
                 using (ViewTableRecord vt = new ViewTableRecord())
                 {
                     vt.CenterPoint = new Point2d(Convert.ToDouble(s[1]), Convert.ToDouble(s[2]));
                     vt.Height = Convert.ToDouble(s[3]);
-                    {
-                        acEd.SetCurrentView(vt);
-                    }
+                    acEd.SetCurrentView(vt);
                 }
             
 
@@ -179,7 +174,6 @@ namespace RenraNiaTools
         }
         public void addPline(List<Point2d> plist)
         {
-            Document acDoc = this.acDoc;
             Database acCurDb = acDoc.Database;
             using (acDoc.LockDocument())
             {
@@ -188,30 +182,28 @@ namespace RenraNiaTools
                 {
 
 
-                   {
-                        try
-                        {
-                            BlockTable acBlkTbl = acTrans.GetObject(acCurDb.BlockTableId, OpenMode.ForRead) as BlockTable;
-                            BlockTableRecord acBlkTblRecord = acTrans.GetObject(acBlkTbl[BlockTableRecord.ModelSpace], OpenMode.ForWrite) as BlockTableRecord;
-                           
+                    try
+                    {
+                        BlockTable acBlkTbl = acTrans.GetObject(acCurDb.BlockTableId, OpenMode.ForRead) as BlockTable;
+                        BlockTableRecord acBlkTblRecord = acTrans.GetObject(acBlkTbl[BlockTableRecord.ModelSpace], OpenMode.ForWrite) as BlockTableRecord;
+                       
 
-                            Polyline acPoly = new Polyline();
-                            for (int i = 0; i < plist.Count; i++)
-                                acPoly.AddVertexAt(i, plist[i], 0, 0, 0);
-                            
-                            acBlkTblRecord.AppendEntity(acPoly);
-                            acTrans.AddNewlyCreatedDBObject(acPoly, true);
-                            acTrans.Commit();
-                        }
-                        catch { }
+                        Polyline acPoly = new Polyline();
+                        for (int i = 0; i < plist.Count; i++)
+                            acPoly.AddVertexAt(i, plist[i], 0, 0, 0);
+                        
+                        acBlkTblRecord.AppendEntity(acPoly);
+                        acTrans.AddNewlyCreatedDBObject(acPoly, true);
+                        acTrans.Commit();
                     }
+                    catch { }
                 }
             }
 
         }
         public void getPL(string fs, decimal l0)
         {
-            CoordConvert.GSCoordConvertionClass_2000 cc = new CoordConvert.GSCoordConvertionClass_2000();
+            GSCoordConvertionClass_2000 cc = new GSCoordConvertionClass_2000();
             cc.L0 = l0;
             int idx = 0;
             int ply = 0;
@@ -280,21 +272,20 @@ namespace RenraNiaTools
             {
                 Document acDoc = Application.DocumentManager.MdiActiveDocument;
                 Editor acEd = acDoc.Editor;
-                decimal l0 = Convert.ToDecimal(acDoc.Editor.GetString("").StringResult);
+                decimal l0 = Convert.ToDecimal(acEd.GetString("").StringResult);
                 acEd.WriteMessage("");
-               decimal z = Convert.ToDecimal(acDoc.Editor.GetString("输入放置平面高度").StringResult);
+               decimal z = Convert.ToDecimal(acEd.GetString("输入放置平面高度").StringResult);
                 acEd.WriteMessage("放置平面高度为：" + z + "M");
-                CoordConvert.GSCoordConvertionClass_2000 cc = new CoordConvert.GSCoordConvertionClass_2000();
+                GSCoordConvertionClass_2000 cc = new GSCoordConvertionClass_2000();
                 cc.L0 = l0;
                 int idx = 0;
                 int ply = 0;
                 string stest = "";
-                Editor aced = acDoc.Editor;
                 Database db = HostApplicationServices.WorkingDatabase;
                 using (acDoc.LockDocument())
                 {
 
-                    PromptSelectionResult psr = aced.GetSelection();
+                    PromptSelectionResult psr = acEd.GetSelection();
 
                     if (psr.Status == PromptStatus.OK)
                     {
@@ -337,7 +328,7 @@ namespace RenraNiaTools
                                             Point3d p1 = enttmppl.GetPoint3dAt(0);
                                             double[] ll = cc.GetBL(Convert.ToDecimal(p1.Y), Convert.ToDecimal(p1.X));
 
-                                            stest += ll[1] + "," + ll[0] + "," + z + "," + idx + "," + ply + "," + lcolor.R.ToString() + "," + lcolor.G.ToString() + "," + lcolor.B.ToString() + "\r\n";
+                                            stest += ll[1] + "," + ll[0] + "," + z + "," + idx + "," + ply + "," + lcolor.R + "," + lcolor.G + "," + lcolor.B + "\r\n";
 
                                         }
                                     }
@@ -346,14 +337,11 @@ namespace RenraNiaTools
 
                                         ply++;
                                         Polyline2d enttmppl = (Polyline2d)enttmp;
-                                        Polyline2d _lwp = (Polyline2d)enttmppl;
                                         Point3dCollection pcol = new Point3dCollection();
-                                        List<double> bulgs = new List<double>();
-                                        foreach (ObjectId id1 in _lwp)
+                                        foreach (ObjectId id1 in enttmppl)
                                         {
                                             Vertex2d v = (Vertex2d)ts.GetObject(id1, OpenMode.ForRead);
-                                            bulgs.Add(v.Bulge);
-                                            pcol.Add(_lwp.VertexPosition(v));
+                                            pcol.Add(enttmppl.VertexPosition(v));
                                         }
                                         int i1 = 0;
 
@@ -379,7 +367,7 @@ namespace RenraNiaTools
                                             Point3d p1 = pcol[0];
                                             double[] ll = cc.GetBL(Convert.ToDecimal(p1.Y), Convert.ToDecimal(p1.X));
 
-                                            stest += ll[1] + "," + ll[0] + "," + z + "," + idx + "," + ply + "," + lcolor.R.ToString() + "," + lcolor.G.ToString() + "," + lcolor.B.ToString() + "\r\n";
+                                            stest += ll[1] + "," + ll[0] + "," + z + "," + idx + "," + ply + "," + lcolor.R + "," + lcolor.G + "," + lcolor.B + "\r\n";
                                         }
                                     }
                                 }
@@ -512,7 +500,7 @@ namespace RenraNiaTools
         {
             try
             {
-                es = e.Context.ComputedPoint.ToString() + "," + ((AbstractViewTableRecord)acEd.GetCurrentView()).Height;
+                es = e.Context.ComputedPoint + "," + acEd.GetCurrentView().Height;
             }
             catch { es = e.Context.ComputedPoint.ToString(); }
 

@@ -145,16 +145,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class Vertex2d : Entity
     {
-        public Vertex2d(Point3d position, double bulge) { Position = position; Bulge = bulge; }
+        public Vertex2d(Point3d position) { Position = position; }
         public Point3d Position { get; }
-        public double Bulge { get; }
     }
 
-    public abstract class AbstractViewTableRecord : DBObject
+    public class ViewTableRecord : DBObject
     {
         public Point2d CenterPoint { get; set; }
         public double Height { get; set; }
     }
-
-    public class ViewTableRecord : AbstractViewTableRecord { }
 }

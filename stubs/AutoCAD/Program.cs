@@ -129,7 +129,7 @@ namespace AutoCAD
                     }
                     else if (type == "POLYLINE") e = polyline = new Polyline2d { Closed = closed };
                     else if (type == "VERTEX" && polyline != null)
-                        polyline.AppendVertex(new Vertex2d(new Point3d(Number(get(10)), Number(get(20)), Number(get(30) ?? "0")), Number(get(42) ?? "0")));
+                        polyline.AppendVertex(new Vertex2d(new Point3d(Number(get(10)), Number(get(20)), Number(get(30) ?? "0"))));
                     else if (type == "SEQEND") polyline = null;
                     else if (type == "XLINE") e = new Xline();
                     if (e != null)

@@ -55,7 +55,7 @@ namespace RenraNiaTools.Tests
             Polyline closed = Pline(true, 500000, 3000000, 620000, 3380000);
             closed.LayerId = green.ObjectId;
             Polyline2d own = new Polyline2d { LayerId = green.ObjectId, Color = new Color { ColorValue = System.Drawing.Color.FromArgb(255, 0, 0) } };
-            own.AppendVertex(new Vertex2d(new Point3d(620000, 3380000, 0), 0));
+            own.AppendVertex(new Vertex2d(new Point3d(620000, 3380000, 0)));
             Drawing(closed, own, new Xline());
             TcpListener listener = new TcpListener(IPAddress.Loopback, 16086);
             listener.Start();
