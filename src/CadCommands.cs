@@ -19,25 +19,25 @@ namespace RenraNiaTools
     {
         Editor acEd;
         Document acDoc;
-        string es;
+        string cursorText;
         [CommandMethod("yh")]
-        public void HelloWorld()
+        public void StartServices()
         {
             try
             {
                 if (isRun) return;
-                scH = SynchronizationContext.Current;
+                commandLineContext = SynchronizationContext.Current;
                 acDoc = Application.DocumentManager.MdiActiveDocument;
                 acEd = acDoc.Editor;
                 acEd.WriteMessage("欢迎使用 PSG 3D 2019 !示例科技: 000-0000-0000 ");
                 acEd.PointMonitor += new PointMonitorEventHandler(acEd_PointMonitor);
-                Thread tt = new Thread(run);
-                tt.IsBackground = true;
-                tt.Start();
+                Thread cursorThread = new Thread(serveCursor);
+                cursorThread.IsBackground = true;
+                cursorThread.Start();
                 isRun = true;
-                Thread ttm = new Thread(runm);
-                ttm.IsBackground = true;
-                ttm.Start();
+                Thread messageThread = new Thread(takeMessages);
+                messageThread.IsBackground = true;
+                messageThread.Start();
             }
             catch { }
         }
@@ -46,14 +46,14 @@ namespace RenraNiaTools
         public void DelXLine()
         {
 
-            string stest = "";
+            string text = "";
             Document acDoc = Application.DocumentManager.MdiActiveDocument;
-            Editor aced = acDoc.Editor;
+            Editor acEd = acDoc.Editor;
             Database db = HostApplicationServices.WorkingDatabase;
             using (acDoc.LockDocument())
             {
 
-                PromptSelectionResult psr = aced.SelectAll();
+                PromptSelectionResult psr = acEd.SelectAll();
 
                 if (psr.Status == PromptStatus.OK)
                 {
@@ -62,8 +62,8 @@ namespace RenraNiaTools
                         List<ObjectId> ids = new List<ObjectId>();
                         foreach (ObjectId id in psr.Value.GetObjectIds())
                         {
-                            Entity enttmp = ts.GetObject(id, OpenMode.ForRead) as Entity;
-                            string ename = enttmp.GetType().ToString();
+                            Entity entity = ts.GetObject(id, OpenMode.ForRead) as Entity;
+                            string ename = entity.GetType().ToString();
                             if (ename.Equals("Autodesk.AutoCAD.DatabaseServices.Xline"))
                             {
                                 ids.Add(id);
@@ -73,8 +73,8 @@ namespace RenraNiaTools
                         }
                         for (int ix = 0; ix < ids.Count; ix++)
                         {
-                            Entity enttmp = ts.GetObject(ids[ix], OpenMode.ForWrite) as Entity;
-                            enttmp.Erase(true);
+                            Entity entity = ts.GetObject(ids[ix], OpenMode.ForWrite) as Entity;
+                            entity.Erase(true);
                         }
                         ts.Commit();
                     }
@@ -86,7 +86,7 @@ namespace RenraNiaTools
                 try
                 {
                     StreamWriter sw = new StreamWriter("d:/1.txt");
-                    sw.Write(stest);
+                    sw.Write(text);
                     sw.Close();
                 }
                 catch { }
@@ -95,7 +95,7 @@ namespace RenraNiaTools
 
             }
         }
-        private void runm()
+        private void takeMessages()
         {
             int hostPort = 16006;
             string host = "127.0.0.1";
@@ -118,23 +118,23 @@ namespace RenraNiaTools
                     byte[] clientdata = new byte[204888];
                     int len = c.Receive(clientdata);
                     c.Close();
-                    string cmdd = System.Text.Encoding.UTF8.GetString(clientdata, 0, len);
-                    scH.Send(delegate
+                    string message = System.Text.Encoding.UTF8.GetString(clientdata, 0, len);
+                    commandLineContext.Send(delegate
                     {
-                        if (cmdd.IndexOf("yh_pline") == 0)
+                        if (message.IndexOf("yh_pline") == 0)
                         {
-                            addPline(cmdd);
+                            addPline(message);
                         }
                         else
-                            if (cmdd.IndexOf("yh_ZC") == 0)
+                            if (message.IndexOf("yh_ZC") == 0)
                             {
-                                SetView(cmdd);
+                                SetView(message);
                             }
                             else
                             {
                                 using (acDoc.LockDocument())
                                 {
-                                    acDoc.SendStringToExecute(cmdd, false, false, false);
+                                    acDoc.SendStringToExecute(message, false, false, false);
                                 }
                             }
                     }, null);
@@ -201,20 +201,20 @@ namespace RenraNiaTools
             }
 
         }
-        public void getPL(string fs, decimal l0)
+        public void getPL(string fileName, decimal l0)
         {
             GSCoordConvertionClass_2000 cc = new GSCoordConvertionClass_2000();
             cc.L0 = l0;
             int idx = 0;
             int ply = 0;
-            string stest = "";
+            string text = "";
             Document acDoc = Application.DocumentManager.MdiActiveDocument;
-            Editor aced = acDoc.Editor;
+            Editor acEd = acDoc.Editor;
             Database db = HostApplicationServices.WorkingDatabase;
             using (acDoc.LockDocument())
             {
 
-                PromptSelectionResult psr = aced.SelectAll();
+                PromptSelectionResult psr = acEd.SelectAll();
 
                 if (psr.Status == PromptStatus.OK)
                 {
@@ -223,30 +223,30 @@ namespace RenraNiaTools
 
                         foreach (ObjectId id in psr.Value.GetObjectIds())
                         {
-                            Entity enttmp = ts.GetObject(id, OpenMode.ForRead) as Entity;
-                            string ename = enttmp.GetType().ToString();
+                            Entity entity = ts.GetObject(id, OpenMode.ForRead) as Entity;
+                            string ename = entity.GetType().ToString();
                             if (ename.Equals("Autodesk.AutoCAD.DatabaseServices.Polyline"))
                             {
                                 ply++;
-                                Polyline enttmppl = (Polyline)enttmp;
+                                Polyline polyline = (Polyline)entity;
                                 int i1 = 0;
                                 while (true)
                                 {
                                     try
                                     {
-                                        Point3d p1 = enttmppl.GetPoint3dAt(i1);
+                                        Point3d p1 = polyline.GetPoint3dAt(i1);
                                         double[] ll = cc.GetBL(Convert.ToDecimal(p1.Y), Convert.ToDecimal(p1.X));
-                                        stest += ll[1] + "," + ll[0] + "," + p1.Z + "," + idx + "," + ply + "\r\n";
+                                        text += ll[1] + "," + ll[0] + "," + p1.Z + "," + idx + "," + ply + "\r\n";
                                         idx++;
                                         i1++;
                                     }
                                     catch { break; }
                                 }
-                                if (enttmppl.Closed)
+                                if (polyline.Closed)
                                 {
-                                    Point3d p1 = enttmppl.GetPoint3dAt(0);
+                                    Point3d p1 = polyline.GetPoint3dAt(0);
                                     double[] ll = cc.GetBL(Convert.ToDecimal(p1.Y), Convert.ToDecimal(p1.X));
-                                    stest += ll[1] + "," + ll[0] + "," + p1.Z + "," + idx + "," + ply + "\r\n";
+                                    text += ll[1] + "," + ll[0] + "," + p1.Z + "," + idx + "," + ply + "\r\n";
                                 }
                             }
                         }
@@ -258,10 +258,10 @@ namespace RenraNiaTools
                 }
 
 
-                StreamWriter sw = new StreamWriter(fs);
-                sw.Write(stest);
+                StreamWriter sw = new StreamWriter(fileName);
+                sw.Write(text);
                 sw.Close();
-                aced.WriteMessage("数据导出成功！");
+                acEd.WriteMessage("数据导出成功！");
             }
         }
 
@@ -280,7 +280,7 @@ namespace RenraNiaTools
                 cc.L0 = l0;
                 int idx = 0;
                 int ply = 0;
-                string stest = "";
+                string text = "";
                 Database db = HostApplicationServices.WorkingDatabase;
                 using (acDoc.LockDocument())
                 {
@@ -297,38 +297,38 @@ namespace RenraNiaTools
                                 try
                                 {
 
-                                    Entity enttmp =
+                                    Entity entity =
                                         ts.GetObject(id, OpenMode.ForRead) as Entity;
-                                    string ename = enttmp.GetType().ToString();
+                                    string ename = entity.GetType().ToString();
                                     if (ename.Equals("Autodesk.AutoCAD.DatabaseServices.Polyline"))
                                     {
                                         ply++;
 
-                                        Polyline enttmppl = (Polyline)enttmp;
+                                        Polyline polyline = (Polyline)entity;
                                         int i1 = 0;
-                                        LayerTableRecord ltr = (LayerTableRecord)ts.GetObject(enttmppl.LayerId, OpenMode.ForWrite);
+                                        LayerTableRecord ltr = (LayerTableRecord)ts.GetObject(polyline.LayerId, OpenMode.ForWrite);
                                         System.Drawing.Color lcolor = ltr.Color.ColorValue;
-                                        System.Drawing.Color ename1 = enttmppl.Color.ColorValue;
-                                        if (ename1.R != 0 || ename1.G != 0 || ename1.B != 0)
-                                            lcolor = System.Drawing.Color.FromArgb(ename1.R, ename1.G, ename1.B);
+                                        System.Drawing.Color ownColor = polyline.Color.ColorValue;
+                                        if (ownColor.R != 0 || ownColor.G != 0 || ownColor.B != 0)
+                                            lcolor = System.Drawing.Color.FromArgb(ownColor.R, ownColor.G, ownColor.B);
                                         while (true)
                                         {
                                             try
                                             {
-                                                Point3d p1 = enttmppl.GetPoint3dAt(i1);
+                                                Point3d p1 = polyline.GetPoint3dAt(i1);
                                                 double[] ll = cc.GetBL(Convert.ToDecimal(p1.Y), Convert.ToDecimal(p1.X));
-                                                stest += ll[1] + "," + ll[0] + "," + z + "," + idx + "," + ply + "," + lcolor.R + "," + lcolor.G + "," + lcolor.B + "\r\n";
+                                                text += ll[1] + "," + ll[0] + "," + z + "," + idx + "," + ply + "," + lcolor.R + "," + lcolor.G + "," + lcolor.B + "\r\n";
                                                 idx++;
                                                 i1++;
                                             }
                                             catch { break; }
                                         }
-                                        if (enttmppl.Closed)
+                                        if (polyline.Closed)
                                         {
-                                            Point3d p1 = enttmppl.GetPoint3dAt(0);
+                                            Point3d p1 = polyline.GetPoint3dAt(0);
                                             double[] ll = cc.GetBL(Convert.ToDecimal(p1.Y), Convert.ToDecimal(p1.X));
 
-                                            stest += ll[1] + "," + ll[0] + "," + z + "," + idx + "," + ply + "," + lcolor.R + "," + lcolor.G + "," + lcolor.B + "\r\n";
+                                            text += ll[1] + "," + ll[0] + "," + z + "," + idx + "," + ply + "," + lcolor.R + "," + lcolor.G + "," + lcolor.B + "\r\n";
 
                                         }
                                     }
@@ -336,38 +336,38 @@ namespace RenraNiaTools
                                     {
 
                                         ply++;
-                                        Polyline2d enttmppl = (Polyline2d)enttmp;
+                                        Polyline2d polyline = (Polyline2d)entity;
                                         Point3dCollection pcol = new Point3dCollection();
-                                        foreach (ObjectId id1 in enttmppl)
+                                        foreach (ObjectId id1 in polyline)
                                         {
                                             Vertex2d v = (Vertex2d)ts.GetObject(id1, OpenMode.ForRead);
-                                            pcol.Add(enttmppl.VertexPosition(v));
+                                            pcol.Add(polyline.VertexPosition(v));
                                         }
                                         int i1 = 0;
 
-                                        LayerTableRecord ltr = (LayerTableRecord)ts.GetObject(enttmppl.LayerId, OpenMode.ForWrite);
+                                        LayerTableRecord ltr = (LayerTableRecord)ts.GetObject(polyline.LayerId, OpenMode.ForWrite);
                                         System.Drawing.Color lcolor = ltr.Color.ColorValue;
-                                        System.Drawing.Color ename1 = enttmppl.Color.ColorValue;
-                                            if (ename1.R != 0 || ename1.G != 0 || ename1.B != 0)
-                                            lcolor = System.Drawing.Color.FromArgb(ename1.R, ename1.G, ename1.B);
+                                        System.Drawing.Color ownColor = polyline.Color.ColorValue;
+                                            if (ownColor.R != 0 || ownColor.G != 0 || ownColor.B != 0)
+                                            lcolor = System.Drawing.Color.FromArgb(ownColor.R, ownColor.G, ownColor.B);
                                         while (i1 < pcol.Count)
                                         {
                                             try
                                             {
                                                 Point3d p1 = pcol[i1];
                                                 double[] ll = cc.GetBL(Convert.ToDecimal(p1.Y), Convert.ToDecimal(p1.X));
-                                                stest += ll[1] + "," + ll[0] + "," + z + "," + idx + "," + ply + "," + lcolor.R + "," + lcolor.G + "," + lcolor.B + "\r\n";
+                                                text += ll[1] + "," + ll[0] + "," + z + "," + idx + "," + ply + "," + lcolor.R + "," + lcolor.G + "," + lcolor.B + "\r\n";
                                                 idx++;
                                                 i1++;
                                             }
                                             catch { break; }
                                         }
-                                        if (enttmppl.Closed)
+                                        if (polyline.Closed)
                                         {
                                             Point3d p1 = pcol[0];
                                             double[] ll = cc.GetBL(Convert.ToDecimal(p1.Y), Convert.ToDecimal(p1.X));
 
-                                            stest += ll[1] + "," + ll[0] + "," + z + "," + idx + "," + ply + "," + lcolor.R + "," + lcolor.G + "," + lcolor.B + "\r\n";
+                                            text += ll[1] + "," + ll[0] + "," + z + "," + idx + "," + ply + "," + lcolor.R + "," + lcolor.G + "," + lcolor.B + "\r\n";
                                         }
                                     }
                                 }
@@ -380,11 +380,11 @@ namespace RenraNiaTools
 
                     }
 
-                    string fs = Environment.CurrentDirectory + "/1.txt";
-                    StreamWriter sw = new StreamWriter(fs);
-                    sw.Write(stest);
+                    string fileName = Environment.CurrentDirectory + "/1.txt";
+                    StreamWriter sw = new StreamWriter(fileName);
+                    sw.Write(text);
                     sw.Close();
-                    acEd.WriteMessage("数据导出完成" + fs);
+                    acEd.WriteMessage("数据导出完成" + fileName);
 
                     postCmd("getl");
                 }
@@ -416,9 +416,9 @@ namespace RenraNiaTools
 
 
         }
-        SynchronizationContext scH = null;
+        SynchronizationContext commandLineContext = null;
         private bool isRun = false;
-        private void run()
+        private void serveCursor()
         {
             int hostPort = 16000;
             string host = "127.0.0.1";
@@ -438,7 +438,7 @@ namespace RenraNiaTools
                 {
                     using (Socket c = s.Accept())
                     {
-                        c.Send(System.Text.Encoding.UTF8.GetBytes(es));
+                        c.Send(System.Text.Encoding.UTF8.GetBytes(cursorText));
                         c.Close();
                     }
                 }
@@ -500,9 +500,9 @@ namespace RenraNiaTools
         {
             try
             {
-                es = e.Context.ComputedPoint + "," + acEd.GetCurrentView().Height;
+                cursorText = e.Context.ComputedPoint + "," + acEd.GetCurrentView().Height;
             }
-            catch { es = e.Context.ComputedPoint.ToString(); }
+            catch { cursorText = e.Context.ComputedPoint.ToString(); }
 
         }
     }

@@ -30,7 +30,7 @@ namespace RenraNiaTools.Tests
             // As in the host, yh runs on the command line's thread; the tests run the work posted there with Pump.
             SynchronizationContext test = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(new DocumentSynchronizationContext(Doc));
-            Cad.HelloWorld();
+            Cad.StartServices();
             SynchronizationContext.SetSynchronizationContext(test);
         }
     }
@@ -133,7 +133,7 @@ namespace RenraNiaTools.Tests
             using (TcpClient client = Connect(16000))
                 Assert.Equal("(7,8,0),300", new StreamReader(client.GetStream()).ReadToEnd());
 
-            new CadCommands().HelloWorld(); // a second document's yh finds the ports taken, and the host goes on
+            new CadCommands().StartServices(); // a second document's yh finds the ports taken, and the host goes on
             Send("dxl 1,1");
             Pump();
             Assert.Equal(new object[] { "dxl", "1,1" }, doc.Input.ToArray());
